@@ -341,8 +341,8 @@ namespace RimRelations
 
         /// <summary>
         /// Arguments are read positionally from __args: index 0 is the arrester and index 1 is the
-        /// arrested pawn. The arrested pawn is passed as the actor, so the event is stored from
-        /// their side.
+        /// arrested pawn. The arrester is passed as the actor and the arrested pawn is the "me" of
+        /// the label.
         /// </summary>
         public static void Postfix(bool __result, object[] __args)
         {
@@ -350,7 +350,7 @@ namespace RimRelations
             Pawn arrester = __args[0] as Pawn;
             Pawn pawn = __args[1] as Pawn;
             if (arrester == null || pawn == null || arrester == pawn) return;
-            RimRelationsUtility.RecordDirectedSocialEvent(pawn, arrester, "arrested me", -1.2f, -0.9f, -0.2f, 1.2f, -0.4f, 0.5f, 120000);
+            RimRelationsUtility.RecordDirectedSocialEvent(arrester, pawn, "arrested me", -1.2f, -0.9f, -0.2f, 1.2f, -0.4f, 0.5f, 120000);
         }
     }
     [HarmonyPatch]
