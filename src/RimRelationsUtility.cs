@@ -69,7 +69,7 @@ namespace RimRelations
                 {
                     foreach (BondProfile profile in component.ProfilesFor(pawn).Where(IsSupportiveBond))
                     {
-                        Pawn other = colonists.FirstOrDefault(candidate => candidate != pawn && profile.OtherPawn(pawn) == candidate);
+                        Pawn other = profile.OtherPawn(pawn);
                         if (other == null || groupOf[pawn] == groupOf[other]) continue;
                         List<Pawn> merged = groupOf[pawn];
                         foreach (Pawn member in groupOf[other])
