@@ -47,7 +47,6 @@ namespace Verse.AI
     {
         private readonly Pawn pawn;
         public Job curJob;
-        public JobDriver curDriver;
 
         public Pawn_JobTracker(Pawn pawn)
         {
@@ -57,10 +56,10 @@ namespace Verse.AI
         public void StartJob(Job newJob)
         {
             curJob = newJob;
-            curDriver = (JobDriver)Activator.CreateInstance(newJob.def.driverClass);
-            curDriver.pawn = pawn;
-            curDriver.job = newJob;
-            curDriver.SetupToils();
+            JobDriver driver = (JobDriver)Activator.CreateInstance(newJob.def.driverClass);
+            driver.pawn = pawn;
+            driver.job = newJob;
+            driver.SetupToils();
         }
     }
 

@@ -247,7 +247,6 @@ namespace Verse
     public class ModContentPack
     {
         public readonly string RootDir;
-        public readonly string Name;
         public readonly string PackageId;
 
         public ModContentPack(string rootDir)
@@ -256,12 +255,11 @@ namespace Verse
             string about = Path.Combine(rootDir, "About", "About.xml");
             if (!File.Exists(about))
             {
-                Name = PackageId = Path.GetFileName(rootDir);
+                PackageId = Path.GetFileName(rootDir);
                 return;
             }
             XmlDocument document = new XmlDocument();
             document.Load(about);
-            Name = document.DocumentElement["name"]?.InnerText;
             PackageId = document.DocumentElement["packageId"]?.InnerText;
         }
     }
