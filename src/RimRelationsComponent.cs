@@ -254,8 +254,14 @@ namespace RimRelations
             int tick = Find.TickManager.TicksGame;
             RimRelationsSettings settings = RimRelationsSettingsUtility.Settings;
             // All three gates must pass: the setting is on, the interval has elapsed since the
-            // last attempt, and the chance roll succeeds.
-            if (!settings.EnableSabotage || tick - lastSabotageTick < settings.SabotageIntervalTicks || !Rand.Chance(settings.SabotageChance))
+            // last attempt, and the chance roll succeeds. Each attempt restarts the interval.
+            if (!settings.EnableSabotage || tick - lastSabotageTick < settings.SabotageIntervalTicks)
+            {
+                return;
+            }
+
+            lastSabotageTick = tick;
+            if (!Rand.Chance(settings.SabotageChance))
             {
                 return;
             }
@@ -330,8 +336,14 @@ namespace RimRelations
         {
             int tick = Find.TickManager.TicksGame;
             // Uses fixed constants rather than player settings: at least 30000 ticks apart, then a
-            // 12% roll.
-            if (tick - lastSocialEventTick < SocialEventIntervalTicks || !Rand.Chance(SocialEventChance))
+            // 12% roll. Each attempt restarts the interval.
+            if (tick - lastSocialEventTick < SocialEventIntervalTicks)
+            {
+                return;
+            }
+
+            lastSocialEventTick = tick;
+            if (!Rand.Chance(SocialEventChance))
             {
                 return;
             }

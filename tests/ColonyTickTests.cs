@@ -100,6 +100,26 @@ namespace RimRelations.Tests
         }
 
         [Fact]
+        public void ASabotageAttemptThatFailsItsRollOrFindsNoRivalsWaitsOutTheInterval()
+        {
+            Pawn[] p = Host.NewGame("A", "B");
+            Settings.SabotageIntervalTicks = 1000;
+            Settings.SabotageChance = 0f;
+            Tick(1);
+            BondProfile bond = Host.Profile(p[0], p[1]);
+            bond.Rivalry = 28f;
+            Tick(1499);
+            Settings.SabotageChance = 1f;
+            Assert.Empty(Ticked(499));
+            Assert.Single(Ticked(1));
+            bond.Trust = 10f;
+            Tick(1500);
+            bond.Trust = 0f;
+            Assert.Empty(Ticked(499));
+            Assert.Single(Ticked(1));
+        }
+
+        [Fact]
         public void ASupportivePairNearbyGetsAWarmTalk()
         {
             Pawn[] p = Host.NewGame("A", "B");
@@ -108,7 +128,9 @@ namespace RimRelations.Tests
             BondProfile bond = Host.Profile(p[0], p[1]);
             bond.Trust = 12f;
             bond.HiddenResentment = 1f;
-            Assert.Equal(new[] { "A and B shared a warm moment." }, Ticked(31000));
+            // A failed roll at tick 30000 waits for the next attempt at 60000.
+            Assert.Empty(SocialAttempt(false));
+            Assert.Equal(new[] { "A and B shared a warm moment." }, SocialAttempt(true));
             Assert.Equal((12.35f, 0.25f, 0.75f), (bond.Trust, bond.SecretAdmiration, bond.HiddenResentment));
             SocialMemoryEntry memory = Assert.Single(bond.Memories);
             Assert.Contains(memory.Label, new[] { "shared a good talk", "helped each other" });
@@ -125,24 +147,20 @@ namespace RimRelations.Tests
             bond.HiddenResentment = 18f;
             bond.AddMemory("cold exchange", -0.6f);
             bond.AddMemory("small argument", -0.6f);
-            while (bond.Rivalry == 0f && Find.TickManager.TicksGame < 40000)
-            {
-                Tick(1);
-            }
+            Assert.Equal(new[] { "A and B had a tense exchange." }, SocialAttempt(true));
             // Both labels are younger than 60000 ticks, so only the values move.
             Assert.Equal((-0.3f, 18.35f, 0.25f, 2), (bond.Trust, bond.HiddenResentment, bond.Rivalry, bond.Memories.Count));
-            Assert.Empty(Ticked(29999));
             bond.HiddenResentment = 17.5f;
             bond.Rivalry = 17.5f;
-            Assert.Empty(Ticked(31000));
+            Assert.Empty(SocialAttempt(true));
             bond.Rivalry = 18f;
             p[1].Position = new IntVec3(22, 0, 15);
-            Assert.Empty(Ticked(31000));
+            Assert.Empty(SocialAttempt(true));
             p[1].Downed = true;
             p[1].Position = new IntVec3(22, 0, 10);
-            Assert.Empty(Ticked(31000));
+            Assert.Empty(SocialAttempt(true));
             p[1].Downed = false;
-            Assert.Contains("A and B had a tense exchange.", Ticked(31000));
+            Assert.Equal(new[] { "A and B had a tense exchange." }, SocialAttempt(true));
         }
 
         [Fact]
@@ -155,7 +173,7 @@ namespace RimRelations.Tests
             (bond.Trust, bond.ProfessionalRespect, bond.SecretAdmiration) = (-12.5f, 3.25f, 4.5f);
             (bond.Protection, bond.Rivalry, bond.HiddenResentment) = (6.75f, 40.5f, 8.125f);
             bond.AddMemory("hit me", -3.5f, p[0], p[1]);
-            // Sabotage (rivalry 40.5), a social moment and a refresh each set their timer.
+            // Sabotage (rivalry 40.5), a social moment's attempt and a refresh each set their timer.
             Tick(31000);
             string saved = Dump(bond);
             int[] timers = Timers();
@@ -190,7 +208,7 @@ namespace RimRelations.Tests
             // With the host's map back, a kept keyless profile would break the social moment's
             // pair lookup at tick 30000.
             Current.Game.Maps.Add(map);
-            Tick(31000);
+            SocialAttempt(true);
         }
 
         private static void Tick(int count)
@@ -202,6 +220,23 @@ namespace RimRelations.Tests
         }
 
         private static string[] Ticked(int count) => Host.Capture(() => Tick(count)).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+
+        /// <summary>
+        /// Ticks through the next social moment's attempt, due at the next multiple of 30000 ticks,
+        /// with the host's random numbers seeded so that its 12% roll passes or fails.
+        /// </summary>
+        private static string[] SocialAttempt(bool rollPasses)
+        {
+            Tick(29999 - Find.TickManager.TicksGame % 30000);
+            int seed = 0;
+            do
+            {
+                Rand.Seed = ++seed;
+            }
+            while (Rand.Chance(0.12f) != rollPasses);
+            Rand.Seed = seed;
+            return Ticked(1);
+        }
 
         private static Thing[] Filth() => Find.Maps[0].listerThings.AllThings.Where(thing => thing.def == Host.Def<ThingDef>("Filth_Trash")).ToArray();
 
