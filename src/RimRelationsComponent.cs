@@ -254,15 +254,15 @@ namespace RimRelations
             int tick = Find.TickManager.TicksGame;
             RimRelationsSettings settings = RimRelationsSettingsUtility.Settings;
             // All three gates must pass: the setting is on, the interval has elapsed since the
-            // last attempt, and the chance roll succeeds. Each attempt restarts the interval.
+            // last attempt, and the chance roll succeeds.
             if (!settings.EnableSabotage || tick - lastSabotageTick < settings.SabotageIntervalTicks)
             {
                 return;
             }
 
-            lastSabotageTick = tick;
             if (!Rand.Chance(settings.SabotageChance))
             {
+                lastSabotageTick = tick;
                 return;
             }
 
@@ -307,6 +307,8 @@ namespace RimRelations
                 lastSabotageTick = tick;
                 return;
             }
+            // A failed search waits out the full interval again, as in TrySocialMoment.
+            lastSabotageTick = tick;
         }
 
         /// <summary>
@@ -336,15 +338,15 @@ namespace RimRelations
         {
             int tick = Find.TickManager.TicksGame;
             // Uses fixed constants rather than player settings: at least 30000 ticks apart, then a
-            // 12% roll. Each attempt restarts the interval.
+            // 12% roll.
             if (tick - lastSocialEventTick < SocialEventIntervalTicks)
             {
                 return;
             }
 
-            lastSocialEventTick = tick;
             if (!Rand.Chance(SocialEventChance))
             {
+                lastSocialEventTick = tick;
                 return;
             }
 
