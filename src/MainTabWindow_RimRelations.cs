@@ -128,12 +128,12 @@ namespace RimRelations
             Rect left = new Rect(canvas.x, canvas.y + 54f, 250f, canvas.height - 54f);
             // The pawn list takes 62% of the left column, capped at 330 px, and the groups panel
             // gets the rest below it.
-            Rect groupRect = new Rect(left.x, left.y, left.width, Mathf.Min(330f, left.height * 0.62f));
-            Rect detailRect = new Rect(left.x, groupRect.yMax + 10f, left.width, left.yMax - groupRect.yMax - 10f);
+            Rect pawnListRect = new Rect(left.x, left.y, left.width, Mathf.Min(330f, left.height * 0.62f));
+            Rect groupsRect = new Rect(left.x, pawnListRect.yMax + 10f, left.width, left.yMax - pawnListRect.yMax - 10f);
             Rect right = new Rect(left.xMax + 12f, left.y, canvas.width - left.width - 12f, left.height);
 
-            DrawPawnList(groupRect, pawns, selected);
-            DrawSocialGroups(detailRect, selected, socialGroups);
+            DrawPawnList(pawnListRect, pawns, selected);
+            DrawSocialGroups(groupsRect, selected, socialGroups);
             DrawDetails(right, selected, socialGroups);
         }
 
