@@ -556,10 +556,10 @@ namespace RimRelations
             if (profiles.Count == 0) return ThoughtState.Inactive;
             // ProfessionalRespect counts at 35% toward support. The thought fires only when one
             // average leads the other by at least 12, and stage 0 is the tense one.
-            float supportyAverage = profiles.Sum(profile => profile.Trust + profile.ProfessionalRespect * 0.35f) / profiles.Count;
+            float supportAverage = profiles.Sum(profile => profile.Trust + profile.ProfessionalRespect * 0.35f) / profiles.Count;
             float tenseAverage = profiles.Sum(profile => profile.Rivalry) / profiles.Count;
-            if (tenseAverage - supportyAverage >= 12f) return ThoughtState.ActiveAtStage(0);
-            if (supportyAverage - tenseAverage >= 12f) return ThoughtState.ActiveAtStage(1);
+            if (tenseAverage - supportAverage >= 12f) return ThoughtState.ActiveAtStage(0);
+            if (supportAverage - tenseAverage >= 12f) return ThoughtState.ActiveAtStage(1);
             return ThoughtState.Inactive;
         }
     }
