@@ -379,7 +379,6 @@ namespace RimRelations
             Widgets.DrawBoxSolid(rect, new Color(0.06f, 0.07f, 0.08f, 0.15f));
             Rect inner = rect.ContractedBy(12f);
             Pawn second = ResolveSecondPawn(pawns, first);
-            Rect relation = new Rect(inner.x, inner.y, inner.width, inner.height);
 
             RimRelationsComponent component = RimRelationsUtility.Component;
             // A profile is only requested when both pawns exist. GetOrCreate means viewing a pair
@@ -387,14 +386,14 @@ namespace RimRelations
             BondProfile profile = component == null || first == null || second == null ? null : component.GetOrCreate(first, second);
             if (profile == null || second == null)
             {
-                Widgets.Label(relation, "RR_SelectTwoPawnsToSeeBond".Translate());
+                Widgets.Label(inner, "RR_SelectTwoPawnsToSeeBond".Translate());
                 return;
             }
 
-            DrawPairHeader(new Rect(relation.x, relation.y, relation.width, 74f), first, second);
-            Rect meters = new Rect(relation.x, relation.y + 88f, relation.width, 244f);
+            DrawPairHeader(new Rect(inner.x, inner.y, inner.width, 74f), first, second);
+            Rect meters = new Rect(inner.x, inner.y + 88f, inner.width, 244f);
             DrawEmotionBars(meters, first, second, profile);
-            Rect history = new Rect(relation.x, meters.yMax + 16f, relation.width, relation.yMax - meters.yMax - 16f);
+            Rect history = new Rect(inner.x, meters.yMax + 16f, inner.width, inner.yMax - meters.yMax - 16f);
             DrawPairHistory(history, profile, first);
         }
 
