@@ -874,14 +874,14 @@ namespace RimRelations
             Text.Font = GameFont.Small;
         }
 
-        private string MemoryEffectText(HistoryRow memory)
+        private string MemoryEffectText(HistoryRow row)
         {
             // The effect text shows the size only; the sign is carried by which translation key is
             // used. For example, weight -3 with "insult" gives the anger-up text with 3.
-            float value = Mathf.Abs(memory.Weight);
-            string tag = memory.Source == null ? string.Empty : memory.Source.Label ?? string.Empty;
+            float value = Mathf.Abs(row.Weight);
+            string tag = row.Source == null ? string.Empty : row.Source.Label ?? string.Empty;
 
-            if (memory.Weight < 0f)
+            if (row.Weight < 0f)
             {
                 // Negative rows whose tag names open conflict are shown as an anger rise. Every
                 // other negative row is shown as a trust loss.
@@ -928,26 +928,26 @@ namespace RimRelations
             return "RR_HistoryEffectTrustPos".Translate(value.ToString("0.#").Named("VALUE")).ToString();
         }
 
-        private string MemoryMoodText(HistoryRow memory)
+        private string MemoryMoodText(HistoryRow row)
         {
             // The mood note appears only for negative rows whose source label names a hurtful
             // event.
-            if (memory.Weight >= 0f || !MoodRelevantMemory(memory.Source))
+            if (row.Weight >= 0f || !MoodRelevantMemory(row.Source))
             {
                 return string.Empty;
             }
 
-            return "RR_HistoryMood".Translate(SignedMemoryValue(memory.Weight).Named("VALUE")).ToString();
+            return "RR_HistoryMood".Translate(SignedMemoryValue(row.Weight).Named("VALUE")).ToString();
         }
 
-        private string HistoryTooltipText(HistoryRow memory)
+        private string HistoryTooltipText(HistoryRow row)
         {
-            if (memory == null || memory.Source == null || memory.Source.Label == null)
+            if (row == null || row.Source == null || row.Source.Label == null)
             {
                 return "RR_HistoryTooltipGeneric".Translate();
             }
 
-            string tag = memory.Source.Label;
+            string tag = row.Source.Label;
             string reason;
             // This is a first-match chain, so order decides overlaps. A tag with "treated" and
             // "fight" is explained as care, not violence.
@@ -1010,8 +1010,8 @@ namespace RimRelations
 
             // The tooltip's main line reuses MemoryEffectText, so it always agrees with the value
             // shown in the row.
-            string mainChange = reason + "\n" + "RR_HistoryTooltipMainChange".Translate(MemoryEffectText(memory).Named("VALUE"));
-            string mood = MemoryMoodText(memory);
+            string mainChange = reason + "\n" + "RR_HistoryTooltipMainChange".Translate(MemoryEffectText(row).Named("VALUE"));
+            string mood = MemoryMoodText(row);
             if (!mood.NullOrEmpty())
             {
                 mainChange += "\n" + "RR_HistoryTooltipMoodNote".Translate(mood.Named("VALUE"));
