@@ -1088,7 +1088,7 @@ namespace RimRelations
 
             Color color = new Color(0.72f, 0.74f, 0.76f, 0.95f);
             likeIcon = CreateHeartIcon(color);
-            trustIcon = CreateHandshakeIcon(color);
+            trustIcon = CreateTrustIcon(color);
             respectIcon = CreateRespectIcon(color);
             angerIcon = CreateAngerIcon(color);
             protectionIcon = CreateProtectionIcon(color);
@@ -1134,7 +1134,7 @@ namespace RimRelations
             return texture;
         }
 
-        private static Texture2D CreateHandshakeIcon(Color color)
+        private static Texture2D CreateTrustIcon(Color color)
         {
             Texture2D texture = NewIconTexture();
             DrawFilledShield(texture, color);
