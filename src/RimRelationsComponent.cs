@@ -384,7 +384,7 @@ namespace RimRelations
         private void PositiveSocialMoment(Pawn first, Pawn second, BondProfile profile)
         {
             string label = Rand.Value < 0.5f ? "shared a good talk" : "helped each other";
-            profile.AddMemoryThrottled(label, 0.6f, 60000);
+            profile.AddMemoryThrottled(label, 0.6f, GenDate.TicksPerDay);
             // Trust is capped at 60 here, below its -100 lower floor's mirror, so friendly moments
             // alone cannot raise it past 60.
             profile.Trust = UnityEngine.Mathf.Clamp(profile.Trust + 0.35f, -100f, 60f);
@@ -396,9 +396,9 @@ namespace RimRelations
         private void TenseSocialMoment(Pawn first, Pawn second, BondProfile profile)
         {
             string label = Rand.Value < 0.5f ? "cold exchange" : "small argument";
-            // Memories are throttled to one per 60000 ticks per label, but the stat changes below
+            // Memories are throttled to one per day per label, but the stat changes below
             // apply on every call.
-            profile.AddMemoryThrottled(label, -0.6f, 60000);
+            profile.AddMemoryThrottled(label, -0.6f, GenDate.TicksPerDay);
             profile.Trust = UnityEngine.Mathf.Clamp(profile.Trust - 0.3f, -100f, 60f);
             profile.HiddenResentment = UnityEngine.Mathf.Clamp(profile.HiddenResentment + 0.35f, 0f, 100f);
             profile.Rivalry = UnityEngine.Mathf.Clamp(profile.Rivalry + 0.25f, 0f, 100f);

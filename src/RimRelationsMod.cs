@@ -228,32 +228,32 @@ namespace RimRelations
             }
             if (driverName.Contains("InitiateKiss"))
             {
-                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "shared intimacy", 1.2f, 0.9f, 0f, -0.4f, 1.1f, -0.2f, 60000);
+                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "shared intimacy", 1.2f, 0.9f, 0f, -0.4f, 1.1f, -0.2f, GenDate.TicksPerDay);
                 return;
             }
             if (driverName.Contains("PillowTalk"))
             {
-                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "had a deep talk with me", 1.0f, 0.8f, 0.1f, -0.4f, 0.5f, -0.2f, 60000);
+                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "had a deep talk with me", 1.0f, 0.8f, 0.1f, -0.4f, 0.5f, -0.2f, GenDate.TicksPerDay);
                 return;
             }
             if (driverName.Contains("PlayInstrumentForLover"))
             {
-                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "admired them", 0.8f, 0.4f, 0.4f, -0.2f, 0.8f, -0.1f, 60000);
+                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "admired them", 0.8f, 0.4f, 0.4f, -0.2f, 0.8f, -0.1f, GenDate.TicksPerDay);
                 return;
             }
             if (driverName.Contains("SkygazeTogether") || driverName.Contains("StrollTogether") || driverName.Contains("SwimTogether"))
             {
-                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "shared a good talk", 0.9f, 0.7f, 0.1f, -0.3f, 0.4f, -0.2f, 60000);
+                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "shared a good talk", 0.9f, 0.7f, 0.1f, -0.3f, 0.4f, -0.2f, GenDate.TicksPerDay);
                 return;
             }
             if (driverName.Contains("ShareReading") || driverName.Contains("ReadTogether"))
             {
-                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "shared a good talk", 0.8f, 0.6f, 0.2f, -0.2f, 0.3f, -0.1f, 60000);
+                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "shared a good talk", 0.8f, 0.6f, 0.2f, -0.2f, 0.3f, -0.1f, GenDate.TicksPerDay);
                 return;
             }
             if (driverName.Contains("SnowballFight"))
             {
-                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "friendly contest", 0.8f, 0.4f, 0.5f, -0.1f, 0.2f, 0.3f, 60000);
+                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "friendly contest", 0.8f, 0.4f, 0.5f, -0.1f, 0.2f, 0.3f, GenDate.TicksPerDay);
                 return;
             }
             if (driverName.Contains("MarryAdjacentPawn"))
@@ -277,7 +277,7 @@ namespace RimRelations
             }
             if (driverName.Contains("ConvertPrisoner"))
             {
-                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "tried to convert me", -0.4f, -0.3f, 0f, 0.4f, -0.1f, 0.1f, 60000);
+                RimRelationsUtility.RecordDirectedSocialEvent(actor, target, "tried to convert me", -0.4f, -0.3f, 0f, 0.4f, -0.1f, 0.1f, GenDate.TicksPerDay);
                 return;
             }
             // Only the Enslave job def counts here. Drivers of this type running a reduce-will job

@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using HarmonyLib;
+using RimWorld;
 using Verse;
 
 namespace RimRelations
@@ -22,7 +23,7 @@ namespace RimRelations
         public static void Postfix(Pawn pawn, Pawn partner)
         {
             if (pawn == null || partner == null || pawn == partner) return;
-            RimRelationsUtility.RecordDirectedSocialEvent(pawn, partner, "shared intimacy", 1.2f, 0.9f, 0f, -0.4f, 1.1f, -0.2f, 60000);
+            RimRelationsUtility.RecordDirectedSocialEvent(pawn, partner, "shared intimacy", 1.2f, 0.9f, 0f, -0.4f, 1.1f, -0.2f, GenDate.TicksPerDay);
         }
     }
 
